@@ -60,10 +60,10 @@ namespace ScssBuilder
             // run the build process
             if (Strings.HasValue(project))
             {
-                // Cuts the base directory at the last separator-prefixed "ScssBuilder", then at
+                // Cuts the base directory at the last separator-prefixed "bin", then at
                 // the first remaining "ScssBuilder", so the root ends with a separator, e.g.
                 // "/src/ScssBuilder/bin/Debug/net5.0/" becomes "/src/".
-                string solutionRoot = AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.LastIndexOf($"{Path.DirectorySeparatorChar.ToString()}ScssBuilder", StringComparison.Ordinal));
+                string solutionRoot = AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.LastIndexOf($"{Path.DirectorySeparatorChar.ToString()}bin", StringComparison.Ordinal));
                        solutionRoot = solutionRoot.Substring(0, solutionRoot.IndexOf("ScssBuilder", StringComparison.Ordinal));
 
                 await SysOut.WriteLineAsync($"ScssBuilder => {solutionRoot}");
