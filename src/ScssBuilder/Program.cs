@@ -61,10 +61,10 @@ namespace ScssBuilder
             if (Strings.HasValue(project))
             {
                 // Cuts the base directory at the last separator-prefixed "bin", then at
-                // the first remaining "ScssBuilder", so the root ends with a separator, e.g.
+                // the last remaining "ScssBuilder", so the root ends with a separator, e.g.
                 // "/src/ScssBuilder/bin/Debug/net5.0/" becomes "/src/".
                 string solutionRoot = AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.LastIndexOf($"{Path.DirectorySeparatorChar.ToString()}bin", StringComparison.Ordinal));
-                       solutionRoot = solutionRoot.Substring(0, solutionRoot.IndexOf("ScssBuilder", StringComparison.Ordinal));
+                       solutionRoot = solutionRoot.Substring(0, solutionRoot.LastIndexOf("ScssBuilder", StringComparison.Ordinal));
 
                 await SysOut.WriteLineAsync($"ScssBuilder => {solutionRoot}");
 
@@ -130,6 +130,7 @@ namespace ScssBuilder
                 else
                 {
                     await SysOut.WriteLineAsync($"ScssBuilder => Invalid project path ({appProjectPath})");
+                    Environment.ExitCode = 1;
                 }
 
                 // output
@@ -142,15 +143,16 @@ namespace ScssBuilder
 
                 await SysOut.WriteLineAsync("ScssBuilder => Error: missing application project path (e.g. Tolnedra)");
                 await SysOut.WriteLineAsync("ScssBuilder => ABORTED");
+                Environment.ExitCode = 1;
             }
 
             // output
 
             await SysOut.WriteLineAsync();
 
-            // Exits with code 0 on every path, including the aborted and invalid-path cases, so
-            // callers cannot detect failure from the exit code.
-            Environment.Exit(0);
+            // Exits with code 1 when the build aborted, the project path was invalid or the build
+            // failed, else with 0.
+            Environment.Exit(Environment.ExitCode);
         }
         /// <summary>
         /// Injects partials into application.scss in the cache, then compiles it to
@@ -158,8 +160,8 @@ namespace ScssBuilder
         /// </summary>
         private static async Task BuildScss(string pathPrefix, string appProjectPath, bool releaseMode)
         {
-            // Only AggregateException is caught; each inner message is printed and the build step
-            // still ends normally.
+            // Only AggregateException is caught; each inner message is printed, the exit code is
+            // set to 1 and the build step still ends normally.
             try
             {
                 string projectRootPath = Path.Combine(pathPrefix, appProjectPath);
@@ -199,6 +201,7 @@ namespace ScssBuilder
                 {
                     await SysOut.WriteLineAsync($"ScssBuilder => {ex.Message.Trim()}");
                 }
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -5,10 +5,11 @@ using Xunit;
 
 namespace ScssBuilder.Tests
 {
-    // Runs the built ScssBuilder from <temp>/ScssBuilder/bin/, so <temp>/ is its solution root.
+    // Runs the built ScssBuilder from <temp>/ScssBuilder-<random>/ScssBuilder/bin/, so the folder
+    // above it is its solution root, though that folder's name holds "ScssBuilder" too.
     public class BuildTests : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string root = Path.Combine(Path.GetTempPath(), "ScssBuilder-" + Path.GetRandomFileName());
 
         public BuildTests()
         {
