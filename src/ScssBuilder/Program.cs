@@ -63,7 +63,7 @@ namespace ScssBuilder
                 // Cuts the base directory at the last separator-prefixed "bin", then at
                 // the last remaining "ScssBuilder", so the root ends with a separator, e.g.
                 // "/src/ScssBuilder/bin/Debug/net5.0/" becomes "/src/".
-                string solutionRoot = AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.LastIndexOf($"{Path.DirectorySeparatorChar.ToString()}bin", StringComparison.Ordinal));
+                string solutionRoot = AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.LastIndexOf($"{Path.DirectorySeparatorChar}bin", StringComparison.Ordinal));
                        solutionRoot = solutionRoot.Substring(0, solutionRoot.LastIndexOf("ScssBuilder", StringComparison.Ordinal));
 
                 await SysOut.WriteLineAsync($"ScssBuilder => {solutionRoot}");
