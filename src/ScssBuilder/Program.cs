@@ -68,13 +68,12 @@ namespace ScssBuilder
 
                 await SysOut.WriteLineAsync($"ScssBuilder => {solutionRoot}");
 
-                string pathPrefix = solutionRoot;
                 // Slashes are trimmed and converted so a nested project such as "apps/site"
                 // combines into a platform path under the root.
                 string appProjectPath = project.Trim('/').Replace("/", Path.DirectorySeparatorChar.ToString());
-                string blocksPath = Path.Combine(pathPrefix, appProjectPath, "Views", "Partials", "BlockList", "Components");
-                string scssSourcePath = Path.Combine(pathPrefix, appProjectPath, "scss");
-                string scssBuildPath = Path.Combine(pathPrefix, appProjectPath, "wwwroot", "assets", "scss-cache");
+                string blocksPath = Path.Combine(solutionRoot, appProjectPath, "Views", "Partials", "BlockList", "Components");
+                string scssSourcePath = Path.Combine(solutionRoot, appProjectPath, "scss");
+                string scssBuildPath = Path.Combine(solutionRoot, appProjectPath, "wwwroot", "assets", "scss-cache");
                 string scssCustomBuildPath = Path.Combine(scssBuildPath, "custom", "content-blocks");
 
                 // output
@@ -125,7 +124,7 @@ namespace ScssBuilder
                 // run the build
                 if (Directory.Exists(scssCustomBuildPath))
                 {
-                    await BuildScss(pathPrefix, appProjectPath, releaseMode);
+                    await BuildScss(solutionRoot, appProjectPath, releaseMode);
                 }
                 else
                 {
